@@ -70,7 +70,7 @@ static class Program
                     {
                         await SseWriter.WriteEventAsync(ctx.Response, "page",
                             new PageEvent(index, Convert.ToBase64String(bytes), width, height), ct);
-                        pages = index;
+                        pages = index + 1;
                     }
                 }
                 else
@@ -108,7 +108,7 @@ static class Program
                         {
                             await SseWriter.WriteEventAsync(ctx.Response, "page",
                                 new PageEvent(index, Convert.ToBase64String(bytes), width, height), ct);
-                            pages = index;
+                            pages = index + 1;
                         }
                     }
                 }

@@ -27,3 +27,15 @@ public sealed record ScanRequest(
     [property: JsonPropertyName("deviceId")] string DeviceId,
     [property: JsonPropertyName("dpi")] int Dpi,
     [property: JsonPropertyName("duplex")] bool Duplex);
+
+public sealed record PageEvent(
+    [property: JsonPropertyName("index")] int Index,
+    [property: JsonPropertyName("jpegBase64")] string JpegBase64,
+    [property: JsonPropertyName("width")] int Width,
+    [property: JsonPropertyName("height")] int Height);
+
+public sealed record ErrorEvent(
+    [property: JsonPropertyName("message")] string Message);
+
+public sealed record DoneEvent(
+    [property: JsonPropertyName("pages")] int Pages);

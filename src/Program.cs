@@ -41,7 +41,7 @@ static class Program
         {
             var all = new List<DeviceInfo>();
             if (fakeDir is not null)
-                all.Add(new DeviceInfo("fake:folder", "Demo scanner (sample folder)", "fake"));
+                all.Add(new DeviceInfo(FakeScanner.DeviceId, FakeScanner.DeviceName, FakeScanner.DriverName));
             if (deviceService is not null)
                 all.AddRange(await deviceService.ListRealDevicesAsync());
             return Results.Json(new DevicesResponse(all));
@@ -64,7 +64,7 @@ static class Program
             try
             {
                 var pages = 0;
-                if (fakeEnabled && req.DeviceId == "fake:folder")
+                if (fakeEnabled && req.DeviceId == FakeScanner.DeviceId)
                 {
                     await foreach (var (index, bytes, width, height) in FakeScanner.StreamPagesAsync(fakeDir!, ct))
                     {

@@ -63,7 +63,7 @@ public static class EsclDirectClient
         return null;
     }
 
-    private static async Task<(string ScanNsUri, bool HasAdf, int MaxWidth, int MaxHeight)> CapsAsync(
+    private static async Task<(string Version, bool HasAdf, int MaxWidth, int MaxHeight)> CapsAsync(
         Uri baseUri, CancellationToken ct)
     {
         var version = "2.6";
@@ -94,8 +94,8 @@ public static class EsclDirectClient
         {
             string xml = await Http.GetStringAsync(new Uri(baseUri, "ScannerCapabilities"), ct);
             var platen = XDocument.Parse(xml).Descendants(Scan + "Platen").FirstOrDefault();
-            int? mw = platen?.Descendants(Scan + "MaxWidth").FirstOrDefault() is { } a ? (int?)a : null;
-            int? mh = platen?.Descendants(Scan + "MaxHeight").FirstOrDefault() is { } b ? (int?)b : null;
+            var mw = (int?)platen?.Descendants(Scan + "MaxWidth").FirstOrDefault();
+            var mh = (int?)platen?.Descendants(Scan + "MaxHeight").FirstOrDefault();
             if (mw is > 0 && mh is > 0) return (mw.Value, mh.Value);
         }
         catch { }
@@ -125,7 +125,7 @@ public static class EsclDirectClient
         var baseUri = await ResolveBaseAsync(host, ct)
             ?? throw new InvalidOperationException($"No reachable eSCL endpoint on {host} (tried http 80/8080, https 443).");
 
-        var (nsVersion, hasAdf, capsMaxW, capsMaxH) = await CapsAsync(baseUri, ct);
+        var (version, hasAdf, capsMaxW, capsMaxH) = await CapsAsync(baseUri, ct);
         var forFeeder = hasAdf && await AdfLoadedAsync(baseUri, ct);
         // Feeder: the region the capabilities report for the ADF. Platen: the
         // platen's own maximum.
@@ -135,7 +135,7 @@ public static class EsclDirectClient
         var doc = new XDocument(new XElement(Scan + "ScanSettings",
             new XAttribute(XNamespace.Xmlns + "scan", Scan),
             new XAttribute(XNamespace.Xmlns + "pwg", Pwg),
-            new XElement(Pwg + "Version", nsVersion),
+            new XElement(Pwg + "Version", version),
             new XElement(Pwg + "ScanRegions", new XElement(Pwg + "ScanRegion",
                 new XElement(Pwg + "ContentRegionUnits", "escl:ThreeHundredthsOfInches"),
                 new XElement(Pwg + "Height", maxH),

@@ -11,20 +11,20 @@ namespace LorvaZa.Companion;
 /// </summary>
 public sealed class DeviceService : IDisposable
 {
-    private readonly NAPS2.Scan.ScanningContext _scanningContext;
+    private readonly ScanningContext _scanningContext;
     private readonly ScanController _controller;
-    private readonly Microsoft.Extensions.Logging.ILogger _logger;
+    private readonly ILogger _logger;
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (ScanDevice Device, Driver Driver)> _known = new();
 
-    public DeviceService(Microsoft.Extensions.Logging.ILogger logger)
+    public DeviceService(ILogger logger)
     {
         _logger = logger;
-        _scanningContext = new NAPS2.Scan.ScanningContext(new ImageSharpImageContext())
+        _scanningContext = new ScanningContext(new ImageSharpImageContext())
         {
             Logger = logger,
         };
 
-        if (System.OperatingSystem.IsWindows())
+        if (OperatingSystem.IsWindows())
         {
             // A failure here is logged rather than thrown, so the service can still be built and
             // the other drivers stay usable.
@@ -32,7 +32,7 @@ public sealed class DeviceService : IDisposable
             {
                 _scanningContext.SetUpWin32Worker();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Win32 TWAIN worker unavailable; TWAIN scanning disabled for this run (WIA still works).");
             }
@@ -41,10 +41,10 @@ public sealed class DeviceService : IDisposable
         _controller = new ScanController(_scanningContext);
     }
 
-    private static System.Collections.Generic.IEnumerable<Driver> DriversForPlatform()
+    private static IEnumerable<Driver> DriversForPlatform()
     {
-        if (System.OperatingSystem.IsMacOS()) yield return Driver.Apple;
-        else if (System.OperatingSystem.IsWindows())
+        if (OperatingSystem.IsMacOS()) yield return Driver.Apple;
+        else if (OperatingSystem.IsWindows())
         {
             yield return Driver.Wia;
             yield return Driver.Twain;
@@ -77,9 +77,9 @@ public sealed class DeviceService : IDisposable
         _ => null
     };
 
-    public async System.Threading.Tasks.Task<System.Collections.Generic.List<DeviceInfo>> ListRealDevicesAsync()
+    public async Task<List<DeviceInfo>> ListRealDevicesAsync()
     {
-        var result = new System.Collections.Generic.List<DeviceInfo>();
+        var result = new List<DeviceInfo>();
         foreach (var driver in DriversForPlatform())
         {
             // A failing driver is logged and skipped, so the other drivers still contribute
@@ -96,7 +96,7 @@ public sealed class DeviceService : IDisposable
                     result.Add(new DeviceInfo(compositeId, d.Name, DriverKey(driver)));
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Device enumeration failed for driver {Driver}", driver);
             }
@@ -104,7 +104,7 @@ public sealed class DeviceService : IDisposable
         return result;
     }
 
-    public async System.Threading.Tasks.Task<(ScanDevice Device, Driver Driver)?> ResolveDeviceAsync(string compositeId)
+    public async Task<(ScanDevice Device, Driver Driver)?> ResolveDeviceAsync(string compositeId)
     {
         var colon = compositeId.IndexOf(':');
         // Rejects a missing colon, an empty driver part (colon at index 0) and an empty device
@@ -127,12 +127,12 @@ public sealed class DeviceService : IDisposable
     /// Streams scanned pages one at a time as <c>(pageIndex, jpeg, width, height)</c>,
     /// so a slow upload never accumulates every page of a feeder scan in memory.
     /// </summary>
-    public async System.Collections.Generic.IAsyncEnumerable<(int PageIndex, byte[] Jpeg, int Width, int Height)> ScanAsync(
+    public async IAsyncEnumerable<(int PageIndex, byte[] Jpeg, int Width, int Height)> ScanAsync(
         ScanDevice device,
         Driver driver,
         int dpi,
         bool duplex,
-        [System.Runtime.CompilerServices.EnumeratorCancellation] System.Threading.CancellationToken ct = default)
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
         var options = new ScanOptions
         {
@@ -150,7 +150,7 @@ public sealed class DeviceService : IDisposable
             var rendered = _scanningContext.ImageContext.Render(imageRef);
             using (rendered)
             {
-                using var ms = new System.IO.MemoryStream();
+                using var ms = new MemoryStream();
                 rendered.Save(ms, NAPS2.Images.ImageFileFormat.Jpeg, new NAPS2.Images.ImageSaveOptions { Quality = 85 });
                 // The page index increments after being yielded, so pages are numbered 0, 1, 2 and
                 // so on, in the order the controller yields them.

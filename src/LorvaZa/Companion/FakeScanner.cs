@@ -91,7 +91,7 @@ internal static class FakeScanner
 		var ext = Path.GetExtension(file);
 		if (string.Equals(ext, ".png", StringComparison.OrdinalIgnoreCase))
 		{
-			using var image = await SixLabors.ImageSharp.Image.LoadAsync(file, ct);
+			using var image = await Image.LoadAsync(file, ct);
 			using var ms = new MemoryStream();
 			await image.SaveAsJpegAsync(ms, new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { Quality = 85 }, ct);
 			return (ms.ToArray(), image.Width, image.Height);
@@ -100,7 +100,7 @@ internal static class FakeScanner
 		// JPEG source — already encoded; just hand back the bytes plus the pixel size from
 		// the header (cheap IdentifyAsync, no full decode).
 		var bytes = await File.ReadAllBytesAsync(file, ct);
-		var info = await SixLabors.ImageSharp.Image.IdentifyAsync(file, ct);
+		var info = await Image.IdentifyAsync(file, ct);
 		// A zero means the header gave no size, which matches the summary's rule.
 		return (bytes, info?.Width ?? 0, info?.Height ?? 0);
 	}
